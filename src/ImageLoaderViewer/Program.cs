@@ -34,11 +34,12 @@ namespace ImageLoaderViewer
         public void ShowPreferences(NSObject sender)
         {
             // The controller is created on the first call only and kept in the field, so later
-            // calls reuse the same instance.
+            // calls reuse the same instance; its view, loaded on first use, is shown in a window.
             if (preferencesWindow == null)
             {
                 preferencesWindow = new PreferencesWindowController();
             }
+            NSWindow.GetWindowWithContentViewController(preferencesWindow).MakeKeyAndOrderFront(this);
 
             // Activating with ignoreOtherApps set to true brings this app to the front even while
             // another app is active.

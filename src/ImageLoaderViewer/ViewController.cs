@@ -43,6 +43,11 @@ namespace ImageLoaderViewer
             var json = JsonDocument.Parse(contents);
 
             var memberObjects = json.RootElement.GetProperty("members");
+            foreach (var member in memberObjects.EnumerateArray())
+            {
+                dataSource.Members.Add(new Member(member.GetProperty("name").GetString(), member.GetProperty("category").GetString()));
+            }
+            Members = dataSource.Members;
         }
 
         [Outlet]
@@ -56,6 +61,9 @@ namespace ImageLoaderViewer
 
         [Outlet]
         private NSTextField label3 { get; set; }
+
+        [Outlet]
+        private NSTableView tableview1 { get; set; }
 
         public void CopyToClipboard(string text)
         {
@@ -164,6 +172,8 @@ namespace ImageLoaderViewer
         public override void ViewDidLoad ()
         {
             base.ViewDidLoad ();
+            tableview1.DataSource = dataSource;
+            tableview1.Delegate = new MemberTableViewDelegate(dataSource);
 
             if(System.OperatingSystem.IsMacOS())
             {
