@@ -230,7 +230,6 @@ public class NSView : NSObject
     }
 
     public CALayer Layer { get; set; }
-
     public NSWindow Window { get; internal set; }
 }
 
@@ -240,10 +239,11 @@ public class NSWindow : NSObject
 
     public CGRect Frame { get; internal set; }
 
-    internal void Show(NSViewController controller)
+    internal NSWindow Show(NSViewController controller)
     {
         ContentViewController = controller;
         controller.View.Window = this;
+        return this;
     }
 
     public void SetFrameOrigin(CGPoint point)
@@ -254,13 +254,7 @@ public class NSWindow : NSObject
     // A controller whose view is in a window already gets that window back.
     public static NSWindow GetWindowWithContentViewController(NSViewController contentViewController)
     {
-        var window = contentViewController.View.Window;
-        if (window == null)
-        {
-            window = new NSWindow { Frame = new CGRect { Width = 480, Height = 270 } };
-            window.Show(contentViewController);
-        }
-        return window;
+        return contentViewController.View.Window ?? new NSWindow { Frame = new CGRect { Width = 480, Height = 270 } }.Show(contentViewController);
     }
 
     public void MakeKeyAndOrderFront(NSObject sender)
@@ -306,13 +300,9 @@ public class NSTextField : NSView
     }
 
     public string Identifier { get; set; }
-
     public NSColor BackgroundColor { get; set; }
-
     public bool Bordered { get; set; }
-
     public bool Editable { get; set; }
-
     public bool Selectable { get; set; }
 }
 
@@ -347,7 +337,6 @@ public class NSImage : NSObject
 public class NSPasteboard : NSObject
 {
     public static readonly string NSPasteboardTypeString = "public.utf8-plain-text";
-
     public static readonly string NSPasteboardTypeTIFF = "public.tiff";
 
     public static NSPasteboard GeneralPasteboard { get; } = new NSPasteboard();
@@ -386,13 +375,9 @@ public class NSPasteboard : NSObject
 public class NSOpenPanel : NSObject
 {
     public string Title { get; set; }
-
     public string[] AllowedFileTypes { get; set; }
-
     public bool AllowsMultipleSelection { get; set; }
-
     public bool CanChooseDirectories { get; set; }
-
     public NSUrl Url { get; private set; }
 
     // Prints the title and reads the chosen path; an empty line cancels.
@@ -417,7 +402,6 @@ public enum NSAlertStyle
 public class NSAlert : NSObject
 {
     public string MessageText { get; set; }
-
     public NSAlertStyle AlertStyle { get; set; }
 
     public nint RunModal()
@@ -442,7 +426,6 @@ public class NSWorkspace : NSObject
 public class NSTableView : NSView
 {
     public NSTableViewDataSource DataSource { get; set; }
-
     public NSTableViewDelegate Delegate { get; set; }
 
     // No view is kept for reuse here.
