@@ -341,14 +341,11 @@ public class NSPasteboard : NSObject
 
     public static NSPasteboard GeneralPasteboard { get; } = new NSPasteboard();
 
-    static string FileOf(string type)
-    {
-        return Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "NSPasteboard")).FullName, type);
-    }
+    static string Folder => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "NSPasteboard")).FullName;
 
     public void ClearContents()
     {
-        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(FileOf(""))))
+        foreach (var file in Directory.GetFiles(Folder))
         {
             File.Delete(file);
         }
@@ -356,19 +353,20 @@ public class NSPasteboard : NSObject
 
     public bool SetStringForType(string str, string type)
     {
-        File.WriteAllText(FileOf(type), str);
+        File.WriteAllText(Path.Combine(Folder, type), str);
         return true;
     }
 
     public bool SetDataForType(NSData data, string type)
     {
-        File.WriteAllBytes(FileOf(type), data.bytes);
+        File.WriteAllBytes(Path.Combine(Folder, type), data.bytes);
         return true;
     }
 
     public string GetStringForType(string type)
     {
-        return File.Exists(FileOf(type)) ? File.ReadAllText(FileOf(type)) : null;
+        string file = Path.Combine(Folder, type);
+        return File.Exists(file) ? File.ReadAllText(file) : null;
     }
 }
 
