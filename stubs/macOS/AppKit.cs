@@ -111,9 +111,11 @@ public class NSApplication : NSObject
                 Console.WriteLine($"No button or menu item is titled \"{line}\".");
                 continue;
             }
-            // With no target (First Responder), the action goes along the responder chain.
+            // With no target (First Responder), the action goes along the responder chain: the
+            // windows' content view controllers, front first, then the application and its delegate.
             string selector = (string)action.Attribute("selector");
-            var responder = (Named(action, "target") is object target ? new[] { target } : new object[] { windows.Last().ContentViewController, SharedApplication, SharedApplication.Delegate })
+            var responder = (Named(action, "target") is object target ? new[] { target }
+                : windows.Select(w => (object)w.ContentViewController).Reverse().Concat(new object[] { SharedApplication, SharedApplication.Delegate }))
                 .Select(t => (t, m: t?.GetType().GetMethods(All).FirstOrDefault(m => m.GetCustomAttribute<ExportAttribute>()?.selector == selector))).FirstOrDefault(r => r.m != null);
             if (responder.m == null)
             {

@@ -133,9 +133,9 @@ namespace ImageLoaderViewer.Tests
         }
 
         [Fact]
-        public void HelpOpensTheWebSite()
+        public void HelpOpensTheWebSiteBehindThePreferencesWindow()
         {
-            Assert.Contains("Open URL: https://www.vector.co.jp\n", Run("Help"));
+            Assert.Contains("Open URL: https://www.vector.co.jp\n", Run("Preferences...", "Help"));
         }
 
         [Fact]
