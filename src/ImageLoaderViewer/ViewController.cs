@@ -38,9 +38,9 @@ namespace ImageLoaderViewer
 
         protected ViewController(NativeHandle handle) : base(handle)
         {
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ImageLoaderViewer.Resources.members.json");
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ImageLoaderViewer.Resources.members.json");
             var contents = new StreamReader(stream).ReadToEnd();
-            var json = JsonDocument.Parse(contents);
+            using var json = JsonDocument.Parse(contents);
 
             var memberObjects = json.RootElement.GetProperty("members");
             foreach (var member in memberObjects.EnumerateArray())
