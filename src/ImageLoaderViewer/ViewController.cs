@@ -74,7 +74,7 @@ namespace ImageLoaderViewer
             pasteboard.SetStringForType(text, NSPasteboard.NSPasteboardTypeString);
         }
 
-        public void CopyToClipboard2(NSData data)
+        public void CopyTiffToClipboard(NSData data)
         {
             var pasteboard = NSPasteboard.GeneralPasteboard;
             pasteboard.ClearContents();
@@ -126,7 +126,7 @@ namespace ImageLoaderViewer
             label1.StringValue = "クリップボードCopy済";
             // The image goes onto the general pasteboard as TIFF, replacing anything that was on
             // it before.
-            CopyToClipboard2(loadedImage.AsTiff());
+            CopyTiffToClipboard(loadedImage.AsTiff());
             }
             catch (Exception)
             {
