@@ -183,7 +183,7 @@ namespace ImageLoaderViewer
             label1.StringValue = "画像未登録";
             Console.WriteLine("UTC時刻: " + System.DateTime.UtcNow.ToString());
             label3.StringValue = System.DateTime.Now.ToString();
-            // This runtime description is overwritten at 303 whenever a saved path exists.
+            // This runtime description is overwritten just below whenever a saved path exists.
             label2.StringValue = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
 
             try
