@@ -261,10 +261,10 @@ namespace ImageLoaderViewer
 
          static void  MakeSomeGarbage() 
         {
-            // Each Version becomes unreachable as soon as the next iteration starts, which gives
+            // Each Version is unreachable as soon as it is made, which gives
             // the collection in ViewDidAppear 1000 objects to reclaim.
             for (int ctr = 0; ctr < maxGarbage; ctr++) {
-                Version ver = new Version();
+                new Version();
             }
         }
 
